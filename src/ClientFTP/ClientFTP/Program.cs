@@ -30,7 +30,7 @@ namespace ClientFTP
             IntPtr hWnd = GetConsoleWindow();
             ShowWindow(hWnd, SW_HIDE);
 
-            string uri = "ftp://ftp.pelneto.example";
+            string uri = Properties.Settings.Default.uri;
             string folder = "";
             string userName = "TDFPMX";
             string password = "<ftp-password>";

@@ -12,5 +12,14 @@ namespace ClientFTP.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("ftp://ftp.pelneto.example")]
+        public string uri {
+            get {
+                return ((string)(this["uri"]));
+            }
+        }
     }
 }
