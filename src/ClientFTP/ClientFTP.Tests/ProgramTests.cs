@@ -20,7 +20,12 @@ namespace ClientFTP.Tests
             Put("TDF/PowerMaster 12_3.tdf", "tdf 12_3");
             Put("PMX/Template 10_3.prg", "prg 10_3");
             Put("PMX/Template 11_3.prg", "prg 11_3");
+            Put("TDF/Draft v1_2.tdf", "draft");
+            Put("TDF/notes.txt", "notes");
+            Put("PMX/Readme_first.txt", "readme");
             Properties.Settings.Default["uri"] = m_ftp.Uri;
+            Properties.Settings.Default["userName"] = "TDFPMX";
+            Properties.Settings.Default["password"] = "<ftp-password>";
             Environment.CurrentDirectory = Directory.CreateTempSubdirectory("work").FullName;
         }
 
@@ -68,6 +73,9 @@ namespace ClientFTP.Tests
         [Fact]
         public void UnreachableServerReturnsSix()
         {
+            Properties.Settings.Default["password"] = "wrong";
+            Assert.Equal(6, Program.Main(new[] { "10", "3" }));
+
             Properties.Settings.Default["uri"] = "ftp://127.0.0.1:" + FtpServerFixture.FreePort();
 
             Assert.Equal(6, Program.Main(new[] { "10", "3" }));

@@ -32,8 +32,8 @@ namespace ClientFTP
 
             string uri = Properties.Settings.Default.uri;
             string folder = "";
-            string userName = "TDFPMX";
-            string password = "<ftp-password>";
+            string userName = Properties.Settings.Default.userName;
+            string password = Properties.Settings.Default.password;
 
             if (args.Length != 2)
             {

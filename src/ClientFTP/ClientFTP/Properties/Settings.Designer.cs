@@ -21,5 +21,21 @@ namespace ClientFTP.Properties {
                 return ((string)(this["uri"]));
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public string userName {
+            get {
+                return ((string)(this["userName"]));
+            }
+        }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public string password {
+            get {
+                return ((string)(this["password"]));
+            }
+        }
     }
 }

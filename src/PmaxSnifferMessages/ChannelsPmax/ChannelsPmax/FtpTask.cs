@@ -205,7 +205,7 @@ namespace PmaxSnifferMessages
                     }
                     catch (System.Exception)
                     {
-                        return false;
+                        throw new System.Exception(("TDF not found" == ex.Message ? "5 " : "6 ") + ex.Message);
                     }
                 }
 
@@ -325,9 +325,6 @@ namespace PmaxSnifferMessages
             string fileName = null;
             string subString = null;
 
-            string substring1 = "0";
-            string substring2 = "0";
-
             bool   res        = false;
             int    cnt        = 0;
 
@@ -338,6 +335,9 @@ namespace PmaxSnifferMessages
                 fileName = file.Trim();
                 if (!string.IsNullOrEmpty(fileName))
                 {
+                    string substring1 = null;
+                    string substring2 = null;
+
                     string[] subString1 = fileName.Split(' ');
                     if (subString1.Length > 1)
                     {
@@ -355,9 +355,7 @@ namespace PmaxSnifferMessages
                         }
                     }
 
-                    int fmly = int.Parse(substring1);
-                    int rvsn = int.Parse(substring2);
-                    if (fmly == family && rvsn == revision)
+                    if (int.TryParse(substring1, out int fmly) && int.TryParse(substring2, out int rvsn) && fmly == family && rvsn == revision)
                     {
                         m_foundFiles.Add(fileName);
                         if (cnt == 1)
@@ -440,10 +438,8 @@ namespace PmaxSnifferMessages
             string[] final = res.Split('_');
             List<int> results = new List<int>();
 
-            if (final.Length == 2)
+            if (final.Length == 2 && int.TryParse(final[0], out int fmly) && int.TryParse(final[1], out int rvsn))
             {
-                int fmly = int.Parse(final[0]);
-                int rvsn = int.Parse(final[1]);
                 results.Add(fmly); results.Add(rvsn);
             }
 
