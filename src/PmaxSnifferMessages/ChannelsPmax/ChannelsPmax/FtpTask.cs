@@ -304,10 +304,7 @@ namespace PmaxSnifferMessages
                 m_files.Clear();
 
                 sr = new StreamReader(stream);
-                Object files = sr.ReadToEnd();
-
-                Object buffer = files;
-                m_files = ((string)buffer).Split(new char[] { '\r', '\n' }).ToList<string>();
+                m_files = sr.ReadToEnd().Split(new char[] { '\r', '\n' }).ToList<string>();
 
                 sr.Close();
             }
