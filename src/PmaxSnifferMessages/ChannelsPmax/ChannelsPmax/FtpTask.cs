@@ -453,7 +453,6 @@ namespace PmaxSnifferMessages
 
                 string locFileName = null;
                 string remFileName = null;
-                string fileEdge = null;
 
                 foreach (string file in m_foundFiles)
                 {
@@ -464,7 +463,6 @@ namespace PmaxSnifferMessages
                         string localFolder = ".";
                         if (pelnetoProgramFilesFolder != null)
                         {
-                            fileEdge = locFileName.Remove(0);
                             localFolder = "./" + pelnetoProgramFilesFolder;
                             locFileName = "./" + pelnetoProgramFilesFolder + "/" + fileName;
                         }
@@ -479,7 +477,6 @@ namespace PmaxSnifferMessages
                         remFileName = "/" + folder + "/" + fileName;
                         if (remoteFtpFolder != null)
                         {
-                            fileEdge = remFileName.Remove(0);
                             if (!string.IsNullOrEmpty(folder))
                             {
                                 remFileName = "/" + folder + "/" + remoteFtpFolder + "/" + fileName;
