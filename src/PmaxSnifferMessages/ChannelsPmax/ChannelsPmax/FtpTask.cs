@@ -573,7 +573,7 @@ namespace PmaxSnifferMessages
             {
                 byte[] buffer = new byte[1024 * 4];
                 int bytesRead = 0;
-                while ((bytesRead = inStream.Read(buffer, 0, 1024 * 4)) > 0)
+                while ((bytesRead = inStream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     outStream.Write(buffer, 0, bytesRead);
                 }
@@ -614,7 +614,7 @@ namespace PmaxSnifferMessages
                 using (FileStream fs = new FileStream("FileName", FileMode.Open))
                 {
 
-                    while ((bytesRead = fs.Read(buffer, 0, 1024)) > 0)
+                    while ((bytesRead = fs.Read(buffer, 0, buffer.Length)) > 0)
                     {
                         requestStream.Write(buffer, 0, bytesRead);
                     }
