@@ -55,8 +55,7 @@ namespace ClientFTP
 
                 try 
                 {
-                    var ret = int.Parse(excErrCode);
-                    return ret;
+                    return int.Parse(excErrCode);
                 }
 
                 catch (FormatException)
