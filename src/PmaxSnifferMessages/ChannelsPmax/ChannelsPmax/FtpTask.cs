@@ -332,27 +332,27 @@ namespace PmaxSnifferMessages
                 fileName = file.Trim();
                 if (!string.IsNullOrEmpty(fileName))
                 {
-                    string substring1 = null;
-                    string substring2 = null;
+                    string familyText = null;
+                    string revisionText = null;
 
-                    string[] subString1 = fileName.Split(' ');
-                    if (subString1.Length > 1)
+                    string[] words = fileName.Split(' ');
+                    if (words.Length > 1)
                     {
-                        subString = subString1[1];
-                        string[] subString2 = subString.Split('.');
-                        if (subString2.Length > 1)
+                        subString = words[1];
+                        string[] nameParts = subString.Split('.');
+                        if (nameParts.Length > 1)
                         {
-                            subString = subString2[0];
-                            string[] substring3 = subString.Split('_');
-                            if (substring3.Length == 2)
+                            subString = nameParts[0];
+                            string[] versionParts = subString.Split('_');
+                            if (versionParts.Length == 2)
                             {
-                                substring1 = substring3[0];
-                                substring2 = substring3[1];
+                                familyText = versionParts[0];
+                                revisionText = versionParts[1];
                             }
                         }
                     }
 
-                    if (int.TryParse(substring1, out int fmly) && int.TryParse(substring2, out int rvsn) && fmly == family && rvsn == revision)
+                    if (int.TryParse(familyText, out int fmly) && int.TryParse(revisionText, out int rvsn) && fmly == family && rvsn == revision)
                     {
                         m_foundFiles.Add(fileName);
                         if (cnt == 1)
