@@ -98,16 +98,16 @@ namespace PmaxSnifferMessages
 
             catch (Exception ex)
             {
-                string folderName = "\\PowerMaster";
+                string logFolder = "\\PowerMaster";
                 string fileName = "ftpErrorPMX";
 
                 string path = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
-                if (!Directory.Exists(path + folderName))
+                if (!Directory.Exists(path + logFolder))
                 {
                     try
                     {
-                        System.IO.Directory.CreateDirectory(path + folderName);
+                        System.IO.Directory.CreateDirectory(path + logFolder);
                     }
                     catch (System.Exception)
                     {
@@ -115,19 +115,19 @@ namespace PmaxSnifferMessages
                     }
                 }
 
-                path += folderName;
-                string path2 = Path.Combine(path, fileName + DateTime.Today.ToString("yyyMMdd") + ".txt");
+                path += logFolder;
+                string logFile = Path.Combine(path, fileName + DateTime.Today.ToString("yyyMMdd") + ".txt");
 
-                if (!File.Exists(path2))
+                if (!File.Exists(logFile))
                 {
-                    using (StreamWriter sw = File.CreateText(path2))
+                    using (StreamWriter sw = File.CreateText(logFile))
                     {
                         sw.WriteLine(ex.Message);
                         sw.WriteLine("end");
                     }
                 }
 
-                using (StreamWriter sw = File.AppendText(path2))
+                using (StreamWriter sw = File.AppendText(logFile))
                 {
                     sw.WriteLine(ex.Message);
                     sw.WriteLine("end");
@@ -210,18 +210,18 @@ namespace PmaxSnifferMessages
                 }
 
                 path += logFolder;
-                string path2 = Path.Combine(path, fileName + DateTime.Today.ToString("yyyMMdd") + ".txt");
+                string logFile = Path.Combine(path, fileName + DateTime.Today.ToString("yyyMMdd") + ".txt");
 
-                if (!File.Exists(path2))
+                if (!File.Exists(logFile))
                 {
-                    using (StreamWriter sw = File.CreateText(path2))
+                    using (StreamWriter sw = File.CreateText(logFile))
                     {
                         sw.WriteLine(ex.Message);
                         sw.WriteLine("end");
                     }
                 }
 
-                using (StreamWriter sw = File.AppendText(path2))
+                using (StreamWriter sw = File.AppendText(logFile))
                 {
                     sw.WriteLine(ex.Message);
                     sw.WriteLine("end");
